@@ -43,7 +43,7 @@ public class ReleaseTests
         Assert.Equal(state, ReleaseValidation.Observe(release, state));
         var later = Signed.PublishedAt.AddMinutes(1);
         Refused("release_replay", () => ReleaseValidation.Observe(release with { Manifest = Signed with { Version = "2.3.9", PublishedAt = later } }, state));
-        Refused("release_replay", () => ReleaseValidation.Observe(release with { Manifest = Signed with { PublishedAt = later.AddMinutes(-2) } }, state));
+        Refused("release_replay", () => ReleaseValidation.Observe(release with { Manifest = Signed with { PublishedAt = Signed.PublishedAt.AddMinutes(-1) } }, state));
         Refused("release_replay", () => ReleaseValidation.Observe(release with { PayloadSha256 = new string('0', 64) }, state));
     }
 
