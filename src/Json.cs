@@ -17,7 +17,7 @@ public static class Json
     {
         try
         {
-            using var document = JsonDocument.Parse(bytes.ToArray(), new JsonDocumentOptions { MaxDepth = 16 });
+            using var document = JsonDocument.Parse(bytes.ToArray(), new JsonDocumentOptions { MaxDepth = Options.MaxDepth });
             RejectDuplicates(document.RootElement);
             return JsonSerializer.Deserialize<T>(bytes, Options) ?? throw new UpdateException("invalid_json");
         }
