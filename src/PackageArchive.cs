@@ -20,9 +20,9 @@ public static class PackageArchive
             using var zip = new ZipArchive(package, ZipArchiveMode.Read, leaveOpen: true);
             if (zip.Entries.Count != 1) throw new UpdateException("archive_entries");
             var entry = zip.Entries[0];
-            var mode = (uint)((entry.ExternalAttributes >> 16) & 0xF000);
+            var mode = (entry.ExternalAttributes >> 16) & 0xF000;
             if (entry.FullName != ReleaseValidation.AgentFileName || mode is not (0 or 0x8000) ||
-                (entry.ExternalAttributes & 0x400) != 0 || (entry.ExternalAttributes & 0x10) != 0)
+                (entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) != 0 || (entry.ExternalAttributes & (int)FileAttributes.Directory) != 0)
                 throw new UpdateException("archive_path");
             if (entry.Length <= 0 || entry.Length > ReleaseValidation.MaxExtractedBytes)
                 throw new UpdateException("archive_size");
