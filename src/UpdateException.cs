@@ -1,5 +1,3 @@
-using System;
-
 namespace DALROTIX.Portal.Update;
 
 public sealed class UpdateException(string code) : Exception(code)
